@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using Syncfusion.DocIO;
-using Syncfusion.DocIO.DLS;
 using Syncfusion.DocIORenderer;
 using Syncfusion.EJ2.DocumentEditor;
 using Syncfusion.Pdf;
