@@ -64,14 +64,14 @@ namespace Syncfusion.Presentation
         {
             using var document = PresentationDocument.Open(stream, false);
             var part = document.PresentationPart ?? throw new InvalidDataException("The file holds no presentation.");
-            var size = part.Presentation.SlideSize;
+            var size = part.Presentation!.SlideSize;
             float width = (size?.Cx?.Value ?? 9144000) / 12700f, height = (size?.Cy?.Value ?? 6858000) / 12700f;
 
             var presentation = new LoadedPresentation();
             foreach (var id in part.Presentation.SlideIdList?.Elements<P.SlideId>() ?? [])
             {
                 var slide = (SlidePart)part.GetPartById(id.RelationshipId!.Value!);
-                var lines = slide.Slide.Descendants<P.Shape>()
+                var lines = slide.Slide!.Descendants<P.Shape>()
                     .Select((shape, order) => (shape, order))
                     .OrderBy(s => s.shape.ShapeProperties?.Transform2D?.Offset?.Y?.Value ?? long.MaxValue).ThenBy(s => s.order)
                     .SelectMany(s => s.shape.Descendants<A.Paragraph>())

@@ -51,7 +51,7 @@ namespace Syncfusion.DocIO.DLS
                 Comments = package.Description,
                 CreateDate = package.Created ?? default,
                 LastSaveDate = package.Modified ?? default,
-                Company = document.ExtendedFilePropertiesPart?.Properties.Company?.Text
+                Company = document.ExtendedFilePropertiesPart?.Properties?.Company?.Text
             };
         }
 
