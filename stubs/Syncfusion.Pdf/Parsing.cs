@@ -235,6 +235,6 @@ public class PdfLoadedSignatureField : PdfField
 
     public PdfSignatureValidationResult ValidateSignature(PdfSignatureValidationOptions options)
     {
-        return SignatureContent.Read(this)?.Validate(options) ?? new PdfSignatureValidationResult();
+        return Signature.Content?.Validate(options) ?? new PdfSignatureValidationResult();
     }
 }

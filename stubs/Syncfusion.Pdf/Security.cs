@@ -1,7 +1,6 @@
 // Stand-in for Syncfusion.Pdf.Security: PAdES signatures and document timestamps. The CMS is built with
 // System.Formats.Asn1 around the external signer's value, timestamps come from an RFC 3161 server through
 // System.Security.Cryptography.Pkcs, and validation reads them back with SignedCms / Rfc3161TimestampToken.
-using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
