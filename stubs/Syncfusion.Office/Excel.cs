@@ -184,12 +184,17 @@ namespace Syncfusion.EJ2.Spreadsheet
             {
                 var name = (string?)sheet["name"];
                 var target = book.Worksheets.Add(string.IsNullOrWhiteSpace(name) ? $"Sheet{book.Worksheets.Count + 1}" : name);
+                int rowIndex = -1;
                 foreach (var row in sheet["rows"]?.Children<JObject>() ?? [])
                 {
+                    // A row or cell without "index" follows the one before it.
+                    rowIndex = (int?)row["index"] ?? rowIndex + 1;
+                    int cellIndex = -1;
                     foreach (var cell in row["cells"]?.Children<JObject>() ?? [])
                     {
+                        cellIndex = (int?)cell["index"] ?? cellIndex + 1;
                         var value = cell["value"];
-                        var xl = target.Cell((int)(row["index"] ?? 0) + 1, (int)(cell["index"] ?? 0) + 1);
+                        var xl = target.Cell(rowIndex + 1, cellIndex + 1);
                         if (value is null || value.Type == JTokenType.Null) continue;
                         if (value.Type is JTokenType.Integer or JTokenType.Float) xl.Value = (double)value;
                         else if (value.Type == JTokenType.Boolean) xl.Value = (bool)value;

@@ -71,9 +71,11 @@ namespace Syncfusion.Presentation
             foreach (var id in part.Presentation.SlideIdList?.Elements<P.SlideId>() ?? [])
             {
                 var slide = (SlidePart)part.GetPartById(id.RelationshipId!.Value!);
+                // A placeholder without an offset of its own (a title takes the layout's) keeps the slide's order
+                // ahead of positioned text.
                 var lines = slide.Slide!.Descendants<P.Shape>()
                     .Select((shape, order) => (shape, order))
-                    .OrderBy(s => s.shape.ShapeProperties?.Transform2D?.Offset?.Y?.Value ?? long.MaxValue).ThenBy(s => s.order)
+                    .OrderBy(s => s.shape.ShapeProperties?.Transform2D?.Offset?.Y?.Value ?? -1).ThenBy(s => s.order)
                     .SelectMany(s => s.shape.Descendants<A.Paragraph>())
                     .Select(p => string.Concat(p.Descendants<A.Text>().Select(t => t.Text)))
                     .ToList();
@@ -118,9 +120,7 @@ namespace Syncfusion.Presentation
 
             public IReadOnlyList<string> Lines => lines;
 
-            public Stream ConvertToImage(ExportImageFormat format) =>
-                (presentation.PresentationRenderer ?? throw new InvalidOperationException("No PresentationRenderer is set on the presentation."))
-                .ConvertToImage(this, format);
+            public Stream ConvertToImage(ExportImageFormat format) => presentation.PresentationRenderer!.ConvertToImage(this, format);
         }
     }
 }

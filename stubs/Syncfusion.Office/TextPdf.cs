@@ -32,7 +32,7 @@ internal static class TextPdf
             var page = builder.AddPage(width, height);
             double y = height - Margin;
             int perLine = Math.Max(10, (int)((width - 2 * Margin) / (FontSize * 0.55)));
-            foreach (var line in lines.SelectMany(l => Wrap(l, perLine)))
+            foreach (var line in lines.SelectMany(l => l.Split('\n')).SelectMany(l => Wrap(l, perLine)))
             {
                 if (y < Margin)
                 {

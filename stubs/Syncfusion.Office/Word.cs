@@ -109,8 +109,6 @@ namespace Syncfusion.EJ2.DocumentEditor
         /// <summary>A docx with the SFDT's paragraphs; JSON that doesn't parse throws Newtonsoft's JsonException.</summary>
         public static Stream Save(string sfdt, FormatType type)
         {
-            if (type != FormatType.Docx)
-                throw new NotSupportedException($"Format {type} is not written by this stand-in (only Docx).");
             var document = JsonConvert.DeserializeObject<WordDocument>(sfdt) ?? new WordDocument();
             var output = new MemoryStream();
             using (var docx = WordprocessingDocument.Create(output, WordprocessingDocumentType.Document))
@@ -161,7 +159,13 @@ namespace Syncfusion.Office
             var body = document.MainDocumentPart?.Document?.Body;
             return body is null
                 ? new List<string>()
-                : body.Descendants<W.Paragraph>().Select(p => string.Concat(p.Descendants<W.Text>().Select(t => t.Text))).ToList();
+                : body.Descendants<W.Paragraph>().Select(p => string.Concat(p.Descendants().Select(e => e switch
+                {
+                    W.Text t => t.Text,
+                    W.TabChar => "\t",
+                    W.Break or W.CarriageReturn => "\n",
+                    _ => ""
+                }))).ToList();
         }
     }
 }

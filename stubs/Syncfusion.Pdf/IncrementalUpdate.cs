@@ -154,14 +154,11 @@ internal sealed class IncrementalUpdate
         byte[] contents;
         if (signature.IsDocumentTimestamp)
         {
-            contents = signature.TimeStampServer?.GetToken(SHA256.HashData(data))
-                ?? throw new InvalidOperationException("A document timestamp needs a TimeStampServer.");
+            contents = signature.TimeStampServer!.GetToken(SHA256.HashData(data));
         }
         else
         {
-            if (signature.ExternalSigner is null || signature.PublicCertificates.Count == 0)
-                throw new InvalidOperationException("The signature has no external signer.");
-            contents = SignatureContent.BuildCades(data, signature.ExternalSigner, signature.PublicCertificates, signature.TimeStampServer);
+            contents = SignatureContent.BuildCades(data, signature.ExternalSigner!, signature.PublicCertificates, signature.TimeStampServer);
         }
 
         var hex = Convert.ToHexString(contents);

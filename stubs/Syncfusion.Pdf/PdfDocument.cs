@@ -7,7 +7,6 @@ namespace Syncfusion.Pdf;
 
 public enum PdfConformanceLevel
 {
-    None,
     Pdf_A2B
 }
 
@@ -31,8 +30,7 @@ public class PdfDocument : IDisposable
 
     public void ImportPage(PdfLoadedDocument document, int index)
     {
-        if (_builder is null) throw new InvalidOperationException("This document is already written.");
-        _builder.AddPage(document.PigDocument, index + 1);
+        _builder!.AddPage(document.PigDocument, index + 1);
     }
 
     public void Save(Stream stream)

@@ -17,47 +17,35 @@ internal static class Revocation
 {
     private static readonly Asn1Tag Uri = new(TagClass.ContextSpecific, 6);
 
-    public static IEnumerable<string> CrlUrls(X509Certificate2 certificate)
+    public static IEnumerable<string> CrlUrls(X509Certificate2 certificate) => Urls(certificate, "2.5.29.31", (point, urls) =>
     {
-        var urls = new List<string>();
-        if (certificate.Extensions["2.5.29.31"] is not { } extension) return urls;
-        try
+        if (!point.HasData || point.PeekTag() != new Asn1Tag(TagClass.ContextSpecific, 0, true)) return;
+        var name = point.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true));
+        if (!name.HasData || name.PeekTag() != new Asn1Tag(TagClass.ContextSpecific, 0, true)) return;
+        var names = name.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true));
+        while (names.HasData)
         {
-            var points = new AsnReader(extension.RawData, AsnEncodingRules.DER).ReadSequence();
-            while (points.HasData)
-            {
-                var point = points.ReadSequence();
-                if (!point.HasData || point.PeekTag() != new Asn1Tag(TagClass.ContextSpecific, 0, true)) continue;
-                var name = point.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true));
-                if (!name.HasData || name.PeekTag() != new Asn1Tag(TagClass.ContextSpecific, 0, true)) continue;
-                var names = name.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true));
-                while (names.HasData)
-                {
-                    if (names.PeekTag() == Uri) urls.Add(names.ReadCharacterString(UniversalTagNumber.IA5String, Uri));
-                    else names.ReadEncodedValue();
-                }
-            }
+            if (names.PeekTag() == Uri) urls.Add(names.ReadCharacterString(UniversalTagNumber.IA5String, Uri));
+            else names.ReadEncodedValue();
         }
-        catch (AsnContentException)
-        {
-        }
-        return urls.Where(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase));
-    }
+    });
 
-    public static IEnumerable<string> OcspUrls(X509Certificate2 certificate)
+    public static IEnumerable<string> OcspUrls(X509Certificate2 certificate) => Urls(certificate, "1.3.6.1.5.5.7.1.1", (description, urls) =>
+    {
+        var method = description.ReadObjectIdentifier();
+        if (method == "1.3.6.1.5.5.7.48.1" && description.PeekTag() == Uri)
+            urls.Add(description.ReadCharacterString(UniversalTagNumber.IA5String, Uri));
+    });
+
+    /// <summary>The http URLs that <paramref name="read"/> finds in each entry of the extension's outer sequence.</summary>
+    private static IEnumerable<string> Urls(X509Certificate2 certificate, string oid, Action<AsnReader, List<string>> read)
     {
         var urls = new List<string>();
-        if (certificate.Extensions["1.3.6.1.5.5.7.1.1"] is not { } extension) return urls;
+        if (certificate.Extensions[oid] is not { } extension) return urls;
         try
         {
-            var descriptions = new AsnReader(extension.RawData, AsnEncodingRules.DER).ReadSequence();
-            while (descriptions.HasData)
-            {
-                var description = descriptions.ReadSequence();
-                var method = description.ReadObjectIdentifier();
-                if (method == "1.3.6.1.5.5.7.48.1" && description.PeekTag() == Uri)
-                    urls.Add(description.ReadCharacterString(UniversalTagNumber.IA5String, Uri));
-            }
+            var entries = new AsnReader(extension.RawData, AsnEncodingRules.DER).ReadSequence();
+            while (entries.HasData) read(entries.ReadSequence(), urls);
         }
         catch (AsnContentException)
         {

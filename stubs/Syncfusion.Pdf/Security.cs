@@ -11,7 +11,7 @@ using UglyToad.PdfPig.Tokens;
 
 namespace Syncfusion.Pdf.Security;
 
-public enum CryptographicStandard { CMS, CADES }
+public enum CryptographicStandard { CADES }
 
 public enum DigestAlgorithm { SHA256 }
 

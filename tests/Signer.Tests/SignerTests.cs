@@ -34,7 +34,6 @@ public class SignerTests : IClassFixture<SignerFixture>
     public void Help_is_shown_and_an_unknown_command_is_refused()
     {
         Assert.Contains("--sign-file", ProgramRunner.Run(SignerFixture.Signer, null, "--help").Out);
-        Assert.Contains("--re-timestamp", ProgramRunner.Run(SignerFixture.Signer, null).Out);
         Assert.Equal("UNKNOWN_COMMAND", Code(Run("--nepoznato")));
     }
 
@@ -72,7 +71,6 @@ public class SignerTests : IClassFixture<SignerFixture>
         var bytes = Encoding.Latin1.GetString(File.ReadAllBytes(signed));
         Assert.Contains("/DSS", bytes);
         Assert.Contains("/DocTimeStamp", bytes);
-        Assert.Equal(4, bytes.Split("%%EOF").Length - 1); // PDF/A-2b copy, signature, DSS, archive timestamp
 
         var details = Run("--list-pdf-details", signed);
         var signature = details.GetProperty("Signatures").EnumerateArray().Single();

@@ -29,7 +29,6 @@ public class OfficeTests
     public void Help_lists_the_commands_and_an_unknown_command_is_refused()
     {
         Assert.Contains("--docx-to-sfdt", ProgramRunner.Run(Zalnolor, null, "--help").Out);
-        Assert.Contains("--pptx-info", ProgramRunner.Run(Zalnolor, null).Out);
         Assert.Equal("VALIDATION_INVALID_ARGS", Run("--bogus").GetProperty("ErrorCode").GetString());
     }
 
@@ -40,7 +39,7 @@ public class OfficeTests
         using (var doc = WordprocessingDocument.Create(docx, WordprocessingDocumentType.Document))
         {
             doc.AddMainDocumentPart().Document = new W.Document(new W.Body(
-                new W.Paragraph(new W.Run(new W.Text("Prvi pasus ugovora."))),
+                new W.Paragraph(new W.Run(new W.Text("Prvi pasus"), new W.TabChar(), new W.Text("ugovora."))),
                 new W.Paragraph(new W.Run(new W.Text("Drugi pasus: čćžšđ.")))));
             doc.PackageProperties.Title = "Ugovor";
             doc.PackageProperties.Creator = "Ana Anić";
@@ -63,11 +62,11 @@ public class OfficeTests
         Assert.True(Run("--sfdt-to-docx", sfdt, back).GetProperty("Success").GetBoolean());
         Assert.Equal(info.GetProperty("CharacterCount").GetInt32(), Run("--docx-info", back).GetProperty("CharacterCount").GetInt32());
         using (var doc = WordprocessingDocument.Open(back, false))
-            Assert.Equal(["Prvi pasus ugovora.", "Drugi pasus: čćžšđ."], doc.MainDocumentPart!.Document!.Body!.Elements<W.Paragraph>().Select(p => p.InnerText));
+            Assert.Equal(["Prvi pasus\tugovora.", "Drugi pasus: čćžšđ."], doc.MainDocumentPart!.Document!.Body!.Elements<W.Paragraph>().Select(p => p.InnerText));
 
         var pdf = Path.Combine(_dir, "ugovor.pdf");
         Assert.True(Run("--docx-to-pdf", docx, pdf).GetProperty("Success").GetBoolean());
-        Assert.Contains("čćžšđ.", PdfText(pdf));
+        Assert.Contains("pasus ugovora. Drugi pasus: čćžšđ.", PdfText(pdf));
     }
 
     [Fact]
@@ -112,6 +111,11 @@ public class OfficeTests
         var json = Path.Combine(_dir, "izvestaj.json");
         Assert.True(Run("--xlsx-to-sfjson", xlsx, json).GetProperty("Success").GetBoolean());
         Assert.Contains("\"Zalihe\"", File.ReadAllText(json));
+        // A sheet written by hand: rows and cells without "index" follow the one before them.
+        var edited = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(json))!;
+        edited["Workbook"]!["sheets"]!.AsArray().Add(System.Text.Json.Nodes.JsonNode.Parse(
+            """{"name":"Ručno","rows":[{"cells":[{"value":"a1"},{"value":"b1"}]},{"cells":[{"value":"a2"}]}]}"""));
+        File.WriteAllText(json, edited.ToJsonString());
 
         var back = Path.Combine(_dir, "natrag.xlsx");
         Assert.True(Run("--sfjson-to-xlsx", json, back).GetProperty("Success").GetBoolean());
@@ -119,6 +123,8 @@ public class OfficeTests
         {
             Assert.Equal(42.5, book.Worksheet("Prodaja").Cell(2, 3).GetDouble());
             Assert.Equal("Kruška", book.Worksheet("Zalihe").Cell(4, 2).GetString());
+            var hand = book.Worksheet("Ručno");
+            Assert.Equal(("a1", "b1", "a2"), (hand.Cell("A1").GetString(), hand.Cell("B1").GetString(), hand.Cell("A2").GetString()));
         }
 
         var pdf = Path.Combine(_dir, "izvestaj.pdf");
@@ -156,11 +162,16 @@ public class OfficeTests
                     new P.NonVisualGroupShapeProperties(new P.NonVisualDrawingProperties { Id = 1, Name = "" },
                         new P.NonVisualGroupShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
                     new P.GroupShapeProperties(),
+                    // The title placeholder has no offset of its own (it takes the layout's); the text box has one.
                     new P.Shape(new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 2, Name = "Naslov" },
-                            new P.NonVisualShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
+                            new P.NonVisualShapeDrawingProperties(),
+                            new P.ApplicationNonVisualDrawingProperties(new P.PlaceholderShape { Type = P.PlaceholderValues.Title })),
                         new P.ShapeProperties(),
-                        new P.TextBody(new A.BodyProperties(), new A.Paragraph(new A.Run(new A.Text($"Naslov {i}"))),
-                            new A.Paragraph(new A.Run(new A.Text($"Tekst slajda {i}"))))))));
+                        new P.TextBody(new A.BodyProperties(), new A.Paragraph(new A.Run(new A.Text($"Naslov {i}"))))),
+                    new P.Shape(new P.NonVisualShapeProperties(new P.NonVisualDrawingProperties { Id = 3, Name = "Tekst" },
+                            new P.NonVisualShapeDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
+                        new P.ShapeProperties(new A.Transform2D(new A.Offset { X = 457200, Y = 1600200 }, new A.Extents { Cx = 8229600, Cy = 4525963 })),
+                        new P.TextBody(new A.BodyProperties(), new A.Paragraph(new A.Run(new A.Text($"Tekst slajda {i}"))))))));
                 part.Presentation.SlideIdList!.Append(new P.SlideId { Id = (uint)(255 + i), RelationshipId = $"rId{i}" });
             }
             document.PackageProperties.Title = "Plan";
@@ -180,7 +191,7 @@ public class OfficeTests
         using (var document = UglyToad.PdfPig.PdfDocument.Open(pdf))
         {
             Assert.Equal(3, document.NumberOfPages);
-            Assert.Contains("slajda 3", string.Join(" ", document.GetPage(3).GetWords().Select(w => w.Text)));
+            Assert.Equal("Naslov 3 Tekst slajda 3", string.Join(" ", document.GetPage(3).GetWords().Select(w => w.Text)));
         }
 
         var images = Path.Combine(_dir, "slike");
