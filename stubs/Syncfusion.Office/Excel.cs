@@ -4,6 +4,7 @@
 // sheet's name and its used rows as lines of text. Styles, formula evaluation and charts are not rebuilt.
 using System.Collections;
 using ClosedXML.Excel;
+using DocumentFormat.OpenXml.Packaging;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
@@ -32,6 +33,10 @@ namespace Syncfusion.XlsIO
         public IWorkbook Open(Stream stream)
         {
             var workbook = new IWorkbook(new XLWorkbook(stream));
+            // ClosedXML doesn't read the producing application (docProps/app.xml); OpenXml does.
+            stream.Position = 0;
+            using (var package = SpreadsheetDocument.Open(stream, false))
+                workbook.BuiltInDocumentProperties.ApplicationName = package.ExtendedFilePropertiesPart?.Properties?.Application?.Text;
             Opened.Add(workbook);
             return workbook;
         }
@@ -67,6 +72,7 @@ namespace Syncfusion.XlsIO
         public string? Comments { get; internal set; }
         public DateTime CreationDate { get; internal set; }
         public DateTime LastSaveDate { get; internal set; }
+        public string? ApplicationName { get; internal set; }
         public string? Company { get; internal set; }
     }
 

@@ -23,6 +23,7 @@ namespace Syncfusion.DocIO.DLS
         public string? Comments { get; internal set; }
         public DateTime CreateDate { get; internal set; }
         public DateTime LastSaveDate { get; internal set; }
+        public string? ApplicationName { get; internal set; }
         public string? Company { get; internal set; }
     }
 
@@ -51,6 +52,7 @@ namespace Syncfusion.DocIO.DLS
                 Comments = package.Description,
                 CreateDate = package.Created ?? default,
                 LastSaveDate = package.Modified ?? default,
+                ApplicationName = document.ExtendedFilePropertiesPart?.Properties?.Application?.Text,
                 Company = document.ExtendedFilePropertiesPart?.Properties?.Company?.Text
             };
         }

@@ -12,7 +12,8 @@ namespace Signer.Tests;
 
 /// <summary>
 /// What the signer's jobs need on this machine: its own certificates in the CurrentUser/My store
-/// (removed after), the TSA stand-in on a free loopback port, a logo and a two-page PDF.
+/// (removed after), the qualified one also a trusted root, the TSA stand-in on a free loopback port,
+/// a logo and a two-page PDF.
 /// </summary>
 public sealed class SignerFixture : IDisposable
 {
@@ -25,6 +26,11 @@ public sealed class SignerFixture : IDisposable
         Dir = ProgramRunner.TempDir();
         Plain = AddCertificate("Petar Petrović", qualified: false, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
         Qualified = AddCertificate("Jovana Jović", qualified: true, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            root.Open(OpenFlags.ReadWrite);
+            root.Add(X509CertificateLoader.LoadCertificate(Qualified.RawData));
+        }
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -92,5 +98,8 @@ public sealed class SignerFixture : IDisposable
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
         foreach (var certificate in _added) store.Remove(certificate);
+        using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        root.Open(OpenFlags.ReadWrite);
+        root.Remove(Qualified);
     }
 }

@@ -40,11 +40,14 @@ public class SignerTests : IClassFixture<SignerFixture>
     [Fact]
     public void Get_certificates_lists_the_store_with_one_recommended()
     {
+        // A known CA's name in the issuer of a self-made certificate doesn't make it qualified.
+        var named = _f.AddCertificate("Potpisnik PKS", qualified: false, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
         var list = JsonDocument.Parse(ProgramRunner.Run(SignerFixture.Signer, null, "--get-certificates").Out).RootElement;
         var mine = list.EnumerateArray().Where(c => c.GetProperty("Thumbprint").GetString() == _f.Plain.Thumbprint).Single();
         Assert.Equal("Petar Petrović", mine.GetProperty("CN").GetString());
         Assert.Equal("signing", mine.GetProperty("Purpose").GetString());
         Assert.Single(list.EnumerateArray(), c => c.GetProperty("Recommended").GetBoolean());
+        Assert.False(list.EnumerateArray().Single(c => c.GetProperty("Thumbprint").GetString() == named.Thumbprint).GetProperty("IsQualified").GetBoolean());
     }
 
     [Fact]
@@ -82,6 +85,7 @@ public class SignerTests : IClassFixture<SignerFixture>
         Assert.True(signature.GetProperty("IsSignatureValid").GetBoolean());
         Assert.False(signature.GetProperty("IsDocumentModified").GetBoolean());
         Assert.Equal("INDETERMINATE", signature.GetProperty("Status").GetString());
+        Assert.True(signature.GetProperty("Certificate").GetProperty("HasValidTimestamp").GetBoolean());
         var timestamp = details.GetProperty("Timestamps").EnumerateArray().Single();
         Assert.Equal("Dorriro Test TSA", timestamp.GetProperty("TSAName").GetString());
         Assert.True(timestamp.GetProperty("IsValid").GetBoolean());
@@ -186,6 +190,24 @@ public class SignerTests : IClassFixture<SignerFixture>
         File.WriteAllBytes(tampered, bytes);
         var broken = Run("--list-pdf-details", tampered);
         Assert.Equal(("TOTAL-FAILED", false), (broken.GetProperty("OverallStatus").GetString(), broken.GetProperty("DocumentIntegrity").GetBoolean()));
+
+        // The only signature holds a CMS without a signer: it fails and isn't dropped. A qualified but
+        // untrusted self-signed certificate signs on top: valid against its own bytes, yet not TOTAL-PASSED.
+        var first = Path.Combine(_f.Dir, "prvi-potpis.pdf");
+        Assert.Null(Sign(_f.Plain, _f.NewPdf("za-prvi-potpis.pdf"), first, "0", "0", "116", "33", "0", "BR", "", "false"));
+        var text = Encoding.Latin1.GetString(File.ReadAllBytes(first));
+        var contents = System.Text.RegularExpressions.Regex.Match(text, "/Contents\\s*<([0-9A-Fa-f]+)>").Groups[1];
+        var noSigner = "302306092A864886F70D010702A01630140201013100300B06092A864886F70D0107013100".PadRight(contents.Length, '0');
+        var malformed = Path.Combine(_f.Dir, "bez-potpisnika.pdf");
+        File.WriteAllBytes(malformed, Encoding.Latin1.GetBytes(text[..contents.Index] + noSigner + text[(contents.Index + contents.Length)..]));
+        var lone = Run("--list-pdf-details", malformed);
+        Assert.Equal(("TOTAL-FAILED", false), (lone.GetProperty("OverallStatus").GetString(), lone.GetProperty("DocumentIntegrity").GetBoolean()));
+        var untrusted = _f.AddCertificate("Nepoznati Kvalifikovani", qualified: true, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        var onTop = Path.Combine(_f.Dir, "preko-neispravnog.pdf");
+        Assert.Null(Sign(untrusted, malformed, onTop, "100", "100", "116", "33", "1", "BR", "", "false"));
+        var pair = Run("--list-pdf-details", onTop).GetProperty("Signatures").EnumerateArray().ToList();
+        Assert.Equal(["TOTAL-FAILED", "INDETERMINATE"], pair.Select(s => s.GetProperty("Status").GetString()));
+        Assert.True(pair[1].GetProperty("IsSignatureValid").GetBoolean());
 
         // A qualified certificate that had already expired when it signed: TOTAL-FAILED.
         using var key = RSA.Create(2048);

@@ -44,13 +44,14 @@ public class OfficeTests
             doc.PackageProperties.Title = "Ugovor";
             doc.PackageProperties.Creator = "Ana Anić";
             doc.AddExtendedFilePropertiesPart().Properties = new DocumentFormat.OpenXml.ExtendedProperties.Properties(
+                new DocumentFormat.OpenXml.ExtendedProperties.Application("Microsoft Office Word"),
                 new DocumentFormat.OpenXml.ExtendedProperties.Company("Dorriro"));
         }
 
         var info = Run("--docx-info", docx);
         Assert.Equal("Ugovor", info.GetProperty("Title").GetString());
         Assert.Equal("Ana Anić", info.GetProperty("Author").GetString());
-        Assert.Equal("Dorriro", info.GetProperty("Application").GetString());
+        Assert.Equal("Microsoft Office Word", info.GetProperty("Application").GetString());
         Assert.Equal(6, info.GetProperty("WordCount").GetInt32());
         Assert.Equal(1, info.GetProperty("PageCount").GetInt32());
 
@@ -107,6 +108,7 @@ public class OfficeTests
         Assert.Equal(3, info.GetProperty("ColumnCount").GetInt32());
         Assert.Equal("Izveštaj", info.GetProperty("Title").GetString());
         Assert.Equal("Marko", info.GetProperty("Author").GetString());
+        Assert.Equal("Microsoft Excel", info.GetProperty("Application").GetString());
 
         var json = Path.Combine(_dir, "izvestaj.json");
         Assert.True(Run("--xlsx-to-sfjson", xlsx, json).GetProperty("Success").GetBoolean());

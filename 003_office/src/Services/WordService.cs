@@ -33,7 +33,7 @@ public static class WordService
             // Syncfusion.EJ2.DocumentEditor koristi FormatType enum (Docx / Doc / Rtf)
             var format = OfficeHelpers.GetEj2WordFormat(inputPath);
 
-            var document = WordDocument.Load(inputStream, format);
+            using var document = WordDocument.Load(inputStream, format);
             string sfdtJson = JsonConvert.SerializeObject(document);
 
             // Dispose prije pisanja da se oslobode resursi
@@ -156,7 +156,7 @@ public static class WordService
                 Comments = props.Comments,
                 CreatedDate = props.CreateDate != default ? props.CreateDate.ToString("o") : null,
                 ModifiedDate = props.LastSaveDate != default ? props.LastSaveDate.ToString("o") : null,
-                Application = props.Company
+                Application = props.ApplicationName
             };
 
             // Statistika: character/word/paragraph count iz teksta

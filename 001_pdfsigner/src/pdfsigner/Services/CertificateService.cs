@@ -303,8 +303,8 @@ public static class CertificateService
 
         string statusReason;
         string status = DetermineValidationStatus(
-            signature is not null, isSignatureValid, isDocumentModified, isValidChain, isRevoked, isExpired, validAtSigningTime,
-            isQualified, hasValidTimestamp, signedDate, out statusReason);
+            signature is not null, isSignatureValid, isDocumentModified, isValidChain, IsChainTrusted(actualCertificate), isRevoked, isExpired,
+            validAtSigningTime, isQualified, hasValidTimestamp, signedDate, out statusReason);
 
         return new CertificateData
         {
@@ -442,7 +442,11 @@ public static class CertificateService
         }
 
         // Fallback: issuer-name match, in case a valid cert carries no qcStatements extension
-        // (or the trust-list check itself couldn't run).
+        // (or the trust-list check itself couldn't run). A self-made certificate can carry any
+        // issuer name, so the name counts only when the chain leads to a trusted root.
+        if (!IsChainTrusted(certificate))
+            return false;
+
         foreach (var qualifiedIssuer in QualifiedIssuers)
         {
             if (certificate.Issuer.Contains(qualifiedIssuer, StringComparison.OrdinalIgnoreCase))
@@ -450,6 +454,20 @@ public static class CertificateService
         }
 
         return false;
+    }
+
+    /// <summary>
+    /// Whether the certificate's chain leads to a trusted root (the trusted-list certificates as
+    /// extra store), whatever its validity period now and without revocation checks: those are
+    /// reported on their own.
+    /// </summary>
+    private static bool IsChainTrusted(X509Certificate2 certificate)
+    {
+        using var chain = new X509Chain();
+        chain.ChainPolicy.ExtraStore.AddRange(TrustedListIssuers.Value);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
+        return chain.Build(certificate);
     }
 
     private static bool HasQcComplianceStatement(X509Certificate2 certificate)
@@ -514,15 +532,16 @@ public static class CertificateService
     /// <summary>
     /// Without a signature, reports the certificate's own state (VALID, EXPIRED, REVOKED,
     /// INVALID). With a signature: TOTAL-PASSED when the signature is valid, the document
-    /// unmodified, the certificate not revoked, valid at signing time or chain-valid, and
-    /// qualified; TOTAL-FAILED when the signature doesn't verify, the document was modified
-    /// or the certificate was expired at signing; INDETERMINATE otherwise.
+    /// unmodified, the certificate not revoked, valid at signing time or chain-valid, its chain
+    /// leading to a trusted root, and qualified; TOTAL-FAILED when the signature doesn't verify,
+    /// the document was modified or the certificate was expired at signing; INDETERMINATE otherwise.
     /// </summary>
     private static string DetermineValidationStatus(
         bool hasSignatureContext,
         bool isSignatureValid,
         bool isDocumentModified,
         bool isChainValid,
+        bool isChainTrusted,
         bool isRevoked,
         bool isExpired,
         bool wasValidAtSigningTime,
@@ -553,7 +572,7 @@ public static class CertificateService
             return "INVALID";
         }
 
-        if (isSignatureValid && !isDocumentModified && !isRevoked && (wasValidAtSigningTime || isChainValid) && isQualified)
+        if (isSignatureValid && !isDocumentModified && !isRevoked && (wasValidAtSigningTime || isChainValid) && isChainTrusted && isQualified)
         {
             reason = "Signature is cryptographically valid, document is unmodified, and the signer's certificate is qualified and trusted.";
             return "TOTAL-PASSED";

@@ -74,6 +74,9 @@ public static class EuTrustedListChecker
             if (DateTime.UtcNow - _lastRefresh < CacheTtl && !_cachedIssuers.IsEmpty)
                 return;
 
+            // A refresh starts empty, so an issuer withdrawn from the lists doesn't stay trusted.
+            _cachedIssuers.Clear();
+
             if (TryLoadFromCacheFile())
             {
                 _lastRefresh = DateTime.UtcNow;
@@ -264,7 +267,7 @@ public static class EuTrustedListChecker
 
     /// <summary>
     /// Downloads a URL and verifies its XML signature (enveloped signature).
-    /// Logs a warning if signature verification fails; the document is returned either way.
+    /// Logs a warning and returns null if signature verification fails.
     /// </summary>
     private static XmlDocument? DownloadAndVerifyXml(string url)
     {
@@ -286,7 +289,7 @@ public static class EuTrustedListChecker
         if (!VerifyXmlSignature(doc))
         {
             Console.Error.WriteLine($"[TL-WARN] XML signature verification failed or missing for: {url}");
-            // Still return the document — signature is informational
+            return null;
         }
 
         return doc;
@@ -294,7 +297,7 @@ public static class EuTrustedListChecker
 
     /// <summary>
     /// Verifies the XML digital signature embedded in an XmlDocument (enveloped signature).
-    /// Extracts the signing certificate from the signature's KeyInfo.
+    /// Extracts the signing certificate from the signature's KeyInfo, which must chain to a trusted root.
     /// </summary>
     private static bool VerifyXmlSignature(XmlDocument doc)
     {
@@ -329,7 +332,7 @@ public static class EuTrustedListChecker
                     break;
             }
 
-            if (signingCert == null)
+            if (signingCert == null || !signingCert.Verify())
                 return false;
 
             return signedXml.CheckSignature(signingCert, verifySignatureOnly: true);

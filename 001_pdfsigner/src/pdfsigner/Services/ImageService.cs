@@ -119,7 +119,7 @@ public static class ImageService
             var colorMatrix = new ColorMatrix();
             colorMatrix.Matrix33 = 0.3f; // 30% opacity
 
-            var imageAttributes = new ImageAttributes();
+            using var imageAttributes = new ImageAttributes();
             imageAttributes.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 
             tempGraphics.DrawImage(
@@ -164,7 +164,7 @@ public static class ImageService
         // Left column with signature name (large font)
         var leftFontSize = AutoScaleFont(graphics, signatureName, columnWidth, height,
             startSize: 90, minSize: 20);
-        var leftFont = new Font("Arial", leftFontSize, FontStyle.Regular);
+        using var leftFont = new Font("Arial", leftFontSize, FontStyle.Regular);
 
         var leftRect = new RectangleF(margin, 0, columnWidth, height);
         graphics.DrawString(signatureName, leftFont, textBrush, leftRect);
@@ -173,7 +173,7 @@ public static class ImageService
         var rightText = $"Digitally signed by\n{signatureName}\nDate: {date}";
         var rightFontSize = AutoScaleFont(graphics, rightText, width / 2 - (margin * 2), height,
             startSize: 40, minSize: 14);
-        var rightFont = new Font("Arial", rightFontSize, FontStyle.Regular);
+        using var rightFont = new Font("Arial", rightFontSize, FontStyle.Regular);
 
         int rightX = margin + columnWidth + 20; // Start after left column with gap
 
@@ -214,7 +214,7 @@ public static class ImageService
         int bottomHeight = height - topHeight;
 
         // Center text alignment
-        var centerFormat = new StringFormat
+        using var centerFormat = new StringFormat
         {
             Alignment = StringAlignment.Center
         };
@@ -222,7 +222,7 @@ public static class ImageService
         // Large font for signature name at top
         var topFontSize = AutoScaleFont(graphics, signatureName, width - margin * 2, topHeight,
             startSize: 100, minSize: 20, FontStyle.Bold);
-        var topFont = new Font("Arial", topFontSize, FontStyle.Bold);
+        using var topFont = new Font("Arial", topFontSize, FontStyle.Bold);
 
         var topRect = new RectangleF(margin, margin, width - margin * 2, topHeight - margin);
         graphics.DrawString(signatureName, topFont, textBrush, topRect, centerFormat);
@@ -231,7 +231,7 @@ public static class ImageService
         var bottomText = $"Digitally signed by {signatureName}\nDate: {date}";
         var bottomFontSize = AutoScaleFont(graphics, bottomText, width - margin * 2, bottomHeight,
             startSize: 30, minSize: 12);
-        var bottomFont = new Font("Arial", bottomFontSize, FontStyle.Regular);
+        using var bottomFont = new Font("Arial", bottomFontSize, FontStyle.Regular);
 
         var bottomRect = new RectangleF(margin, topHeight, width - margin * 2, bottomHeight);
         graphics.DrawString(bottomText, bottomFont, textBrush, bottomRect, centerFormat);
@@ -248,7 +248,7 @@ public static class ImageService
         int topHeight = height / 3;
 
         // Center text alignment
-        var centerFormat = new StringFormat
+        using var centerFormat = new StringFormat
         {
             Alignment = StringAlignment.Center
         };
@@ -256,7 +256,7 @@ public static class ImageService
         // Top: Signature name (large font)
         var topFontSize = AutoScaleFont(graphics, signatureName, width - margin * 2, topHeight,
             startSize: 80, minSize: 16, FontStyle.Bold);
-        var topFont = new Font("Arial", topFontSize, FontStyle.Bold);
+        using var topFont = new Font("Arial", topFontSize, FontStyle.Bold);
 
         var topRect = new RectangleF(margin, margin, width - margin * 2, topHeight);
         graphics.DrawString(signatureName, topFont, textBrush, topRect, centerFormat);
@@ -290,7 +290,7 @@ public static class ImageService
         var bottomText = $"Digitally signed by\n{signatureName}\nDate: {date}";
         var bottomFontSize = AutoScaleFont(graphics, bottomText, width - margin * 2, topHeight,
             startSize: 30, minSize: 10);
-        var bottomFont = new Font("Arial", bottomFontSize, FontStyle.Regular);
+        using var bottomFont = new Font("Arial", bottomFontSize, FontStyle.Regular);
 
         var bottomRect = new RectangleF(margin, topHeight * 2, width - margin * 2, topHeight);
         graphics.DrawString(bottomText, bottomFont, textBrush, bottomRect, centerFormat);

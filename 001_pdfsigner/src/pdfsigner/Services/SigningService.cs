@@ -203,6 +203,7 @@ public static class SigningService
         }
         catch (Exception exception)
         {
+            try { document.Close(true); } catch { }
             throw new SigningException("SIGN_APPEARANCE_FAILED", "Nije moguće pripremiti izgled potpisa.", exception);
         }
         finally
@@ -280,7 +281,7 @@ public static class SigningService
         var afterDss = AddLongTermValidationData(resultStream, previouslySignedFields, chain);
         try
         {
-            var archiveDocument = new PdfLoadedDocument(afterDss);
+            using var archiveDocument = new PdfLoadedDocument(afterDss);
             var archiveTimestamp = new PdfSignature((archiveDocument.Pages[0] as PdfLoadedPage)!, "archive-timestamp");
             archiveTimestamp.EstimatedSignatureSize = DOCUMENT_TIMESTAMP_RESERVE_BYTES;
             archiveTimestamp.TimeStampServer = CreateTimeStampServer(timestampConfiguration!);

@@ -362,6 +362,10 @@ namespace PdfSigner
                     Output = System.Text.Json.JsonSerializer.Serialize(results, AppJsonContext.Default.ListReTimestampResult)
                 }, AppJsonContext.Default.ErrorResponse));
             }
+            catch (System.Text.Json.JsonException)
+            {
+                PdfHelpers.WriteError("VALIDATION_INVALID_JSON", "JSON fajl je prazan ili neispravan. Očekuje se lista putanja.", null);
+            }
             catch (Exception ex) 
             { 
                 PdfHelpers.WriteError("TSA_UNREACHABLE", ex.Message, null);

@@ -1,6 +1,7 @@
 using Syncfusion.Pdf.Interactive;
 using Syncfusion.Pdf.Parsing;
 using Syncfusion.Pdf.Security;
+using System.Formats.Asn1;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -17,7 +18,7 @@ namespace PdfSigner.Services
             
             using (FileStream pdfStream = new FileStream(pdfFile, FileMode.Open, FileAccess.Read))
             {
-                PdfLoadedDocument loadedDocument = new PdfLoadedDocument(pdfStream);
+                using PdfLoadedDocument loadedDocument = new PdfLoadedDocument(pdfStream);
                 
                 if (loadedDocument.Form == null || loadedDocument.Form.Fields == null)
                 {
@@ -140,7 +141,7 @@ namespace PdfSigner.Services
 
             using (FileStream pdfStream = new FileStream(pdfFile, FileMode.Open, FileAccess.Read))
             {
-                PdfLoadedDocument loadedDocument = new PdfLoadedDocument(pdfStream);
+                using PdfLoadedDocument loadedDocument = new PdfLoadedDocument(pdfStream);
 
                 if (loadedDocument.Form == null || loadedDocument.Form.Fields == null)
                 {
@@ -155,6 +156,10 @@ namespace PdfSigner.Services
                     {
                         continue;
                     }
+
+                    // Svako potpisano polje ima svoj /Contents u fajlu, i kada njegova validacija baci izuzetak.
+                    int fieldIndex = sigIndex;
+                    if (signatureField.IsSigned) sigIndex++;
 
                     try
                     {
@@ -176,16 +181,15 @@ namespace PdfSigner.Services
                         bool? ourCryptoValid = null;
                         if (signerCert == null)
                         {
-                            RawSignatureInfo raw = ExtractSignatureFromRawPdf(pdfFileBytes, sigIndex);
+                            RawSignatureInfo raw = ExtractSignatureFromRawPdf(pdfFileBytes, fieldIndex);
                             signerCert = raw.SignerCert;
                             ourCryptoValid = raw.IsCryptographicallyValid;
                         }
                         else
                         {
-                            RawSignatureInfo raw = ExtractSignatureFromRawPdf(pdfFileBytes, sigIndex);
+                            RawSignatureInfo raw = ExtractSignatureFromRawPdf(pdfFileBytes, fieldIndex);
                             ourCryptoValid = raw.IsCryptographicallyValid;
                         }
-                        sigIndex++;
 
                         bool isTimestamp = DetectTimestamp(signatureField, signerCert);
 
@@ -213,7 +217,25 @@ namespace PdfSigner.Services
                     catch (Exception)
                     {
                         allValid = false;
+                        if (signatureField.IsSigned)
+                        {
+                            anyFailed = true;
+                            response.Signatures.Add(new SignatureInfo
+                            {
+                                SignatureFieldName = signatureField.Name,
+                                SignerName = "N/A",
+                                Status = "TOTAL-FAILED",
+                                StatusReason = "The cryptographic signature could not be verified."
+                            });
+                        }
                     }
+                }
+
+                // Žigovi mogu doći posle potpisa u listi polja, pa se tek sada zna da li postoji važeći žig.
+                bool hasValidTimestamp = response.Timestamps.Any(t => t.IsValid);
+                foreach (SignatureInfo signature in response.Signatures)
+                {
+                    if (signature.Certificate != null) signature.Certificate.HasValidTimestamp = hasValidTimestamp;
                 }
 
                 response.DocumentIntegrity = !anyFailed;
@@ -285,10 +307,9 @@ namespace PdfSigner.Services
 
                 // 1) Svi /Contents<hex> matches — indeks odgovara signatureIndex.
                 MatchCollection contentsMatches = Regex.Matches(pdfText, @"/Contents\s*<([0-9A-Fa-f\s]+)>", RegexOptions.Compiled);
-                if (contentsMatches.Count == 0) return result;
+                if (signatureIndex >= contentsMatches.Count) return result;
 
-                int safeIndex = Math.Max(0, Math.Min(signatureIndex, contentsMatches.Count - 1));
-                Match contentsMatch = contentsMatches[safeIndex];
+                Match contentsMatch = contentsMatches[signatureIndex];
                 string hexContents = Regex.Replace(contentsMatch.Groups[1].Value, @"\s+", "");
                 byte[] pkcs7Bytes = HexToBytes(hexContents);
                 pkcs7Bytes = TrimTrailingZeros(pkcs7Bytes);
@@ -298,10 +319,9 @@ namespace PdfSigner.Services
                 MatchCollection byteRangeMatches = Regex.Matches(pdfText, @"/ByteRange\s*\[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)\s*\]", RegexOptions.Compiled);
                 byte[] signedContent = null;
 
-                if (byteRangeMatches.Count > 0)
+                if (signatureIndex < byteRangeMatches.Count)
                 {
-                    int safeBRIndex = Math.Max(0, Math.Min(signatureIndex, byteRangeMatches.Count - 1));
-                    Match brMatch = byteRangeMatches[safeBRIndex];
+                    Match brMatch = byteRangeMatches[signatureIndex];
                     int p0 = int.Parse(brMatch.Groups[1].Value);
                     int l0 = int.Parse(brMatch.Groups[2].Value);
                     int p1 = int.Parse(brMatch.Groups[3].Value);
@@ -381,8 +401,11 @@ namespace PdfSigner.Services
 
         private static byte[] TrimTrailingZeros(byte[] bytes)
         {
+            // Nule posle kodirane dužine potpisa su dopuna; potpis koji se sam završava nulom ostaje ceo.
+            int encodedLength = 0;
+            try { AsnDecoder.ReadEncodedValue(bytes, AsnEncodingRules.BER, out _, out _, out encodedLength); } catch (AsnContentException) { }
             int end = bytes.Length - 1;
-            while (end >= 0 && bytes[end] == 0) end--;
+            while (end >= encodedLength && bytes[end] == 0) end--;
             if (end < 0) return null;
             byte[] result = new byte[end + 1];
             Array.Copy(bytes, result, result.Length);
@@ -527,9 +550,6 @@ namespace PdfSigner.Services
                     field,
                     ourCryptoValid,
                     useTrustedList: false);
-
-                bool hasValidTimestamp = response.Timestamps.Any(t => t.IsValid);
-                certData.HasValidTimestamp = hasValidTimestamp;
             }
             else
             {

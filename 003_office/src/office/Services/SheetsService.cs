@@ -164,7 +164,7 @@ public static class SheetsService
                 Comments = props.Comments,
                 CreatedDate = props.CreationDate != default ? props.CreationDate.ToString("o") : null,
                 ModifiedDate = props.LastSaveDate != default ? props.LastSaveDate.ToString("o") : null,
-                Application = props.Company,
+                Application = props.ApplicationName,
                 SheetCount = workbook.Worksheets.Count,
                 SheetNames = sheetNames.ToArray(),
                 RowCount = totalRows,
