@@ -303,7 +303,7 @@ public static class CertificateService
 
         string statusReason;
         string status = DetermineValidationStatus(
-            signature is not null, isSignatureValid, isDocumentModified, isValidChain, IsChainTrusted(actualCertificate), isRevoked, isExpired,
+            signature is not null, isSignatureValid, isDocumentModified, isValidChain, signature is not null && IsChainTrusted(actualCertificate), isRevoked, isExpired,
             validAtSigningTime, isQualified, hasValidTimestamp, signedDate, out statusReason);
 
         return new CertificateData
