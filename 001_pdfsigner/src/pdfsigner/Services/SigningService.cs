@@ -189,9 +189,9 @@ public static class SigningService
 
             if (x == 0 && y == 0)
             {
-                var position2 = PdfHelpers.GeneratePosition(document, position, w, h);
-                x = position2.X;
-                y = position2.Y;
+                var topLeft = PdfHelpers.GeneratePosition(document, position, w, h);
+                x = topLeft.X;
+                y = topLeft.Y;
             }
 
             pdfSignature.Bounds = new RectangleF(new PointF(x, y), new SizeF(w, h));
